@@ -1182,8 +1182,31 @@ namespace LHDC_Drivers_Installer
             }
         }
 
+        /// <summary>
+        /// Runs pnputil from the System folder chosen as RunRegSvr chooses it, through process_inst
+        /// (hidden, output captured and logged), and logs its exit code.
+        /// </summary>
         private static void RunPnputil(string arguments)
         {
+            int exitCode = process_inst(SystemToolPath("pnputil.exe"), arguments);
+            Log($"pnputil {arguments} returned exit code {exitCode}.");
+        }
+
+        /// <summary>
+        /// In a 32-bit process on 64-bit Windows, System32 would be redirected to SysWOW64, so the
+        /// Sysnative alias is used to reach the 64-bit copy of the tool; otherwise the System
+        /// folder is used.
+        /// </summary>
+        private static string SystemToolPath(string toolName)
+        {
+            // Tools are located in System32, but on 64-bit systems they may need 32/64-bit selection
+            // Use absolute path first
+            if (Environment.Is64BitOperatingSystem && !Environment.Is64BitProcess)
+            {
+                // 32-bit process on 64-bit system, redirect to Sysnative
+                return Path.Combine(Environment.GetEnvironmentVariable("windir"), "Sysnative", toolName);
+            }
+            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), toolName);
         }
 
         /// <summary>
@@ -1195,20 +1218,7 @@ namespace LHDC_Drivers_Installer
         /// </summary>
         private static void RunRegSvr(string arguments)
         {
-            string regsvrPath = null;
-
-
-            // regsvr32.exe is located in System32, but on 64-bit systems it may need 32/64-bit selection
-            // Use absolute path first
-            if (Environment.Is64BitOperatingSystem && !Environment.Is64BitProcess)
-            {
-                // 32-bit process on 64-bit system, redirect to Sysnative
-                regsvrPath = Path.Combine(Environment.GetEnvironmentVariable("windir"), "Sysnative", "regsvr32.exe");
-            }
-            else
-            {
-                regsvrPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "regsvr32.exe");
-            }
+            string regsvrPath = SystemToolPath("regsvr32.exe");
 
 
 
