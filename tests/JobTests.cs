@@ -50,8 +50,9 @@ namespace LHDC_Drivers_Installer.Tests
             Assert.True(File.Exists(At("INF", "oem0.inf")) && File.Exists(At("INF", "oem1.inf")));
             Assert.Contains(@"ROOT\LhdcWelveViaGpUsbApo\0000", File.ReadAllText(At("devices.txt")));
             Assert.True(File.Exists(At("System32", "drivers", "LhdcWelveViaGpUsbApo.dll")));
-            Assert.Contains("AppVersion", Registry());
-            Assert.Contains("oem1.inf", Registry());
+            string registry = Registry();
+            Assert.Contains("AppVersion", registry);
+            Assert.Contains("oem1.inf", registry);
 
             RunResult again = Harness.Run(machine, "install");
             Assert.Equal(0, again.ExitCode);
