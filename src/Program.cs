@@ -1740,8 +1740,8 @@ namespace LHDC_Drivers_Installer
 
 		/// <summary>
 		/// Runs a tool hidden with its output captured and returns its exit code, or -1 when it
-		/// cannot be started. Standard output is read to the end before standard error, and both
-		/// are logged as one line after the tool exits. In MSI mode an exit code of 1 leads to the
+		/// cannot be started. Standard error is read alongside standard output, and both are
+		/// logged as one line after the tool exits. In MSI mode an exit code of 1 leads to the
 		/// restart prompt before returning.
 		/// </summary>
 		private static int process_inst(string toolName, string arguments, bool msiMode = false)
@@ -1768,8 +1768,9 @@ namespace LHDC_Drivers_Installer
 
 
                     // Read output (optional)
+                    var errorRead = process.StandardError.ReadToEndAsync();
                     string output = process.StandardOutput.ReadToEnd();
-                    string error = process.StandardError.ReadToEnd();
+                    string error = errorRead.Result;
 
                     process.WaitForExit();
                     exitCode = process.ExitCode;
@@ -2020,10 +2021,15 @@ namespace LHDC_Drivers_Installer
                     if (hService == IntPtr.Zero)
                         return; // Service does not exist; successfully return
 
-                    if (!DeleteService(hService))
-                        throw new Exception("DeleteService failed: " + Marshal.GetLastWin32Error());
-
-                    CloseServiceHandle(hService);
+                    try
+                    {
+                        if (!DeleteService(hService))
+                            throw new Exception("DeleteService failed: " + Marshal.GetLastWin32Error());
+                    }
+                    finally
+                    {
+                        CloseServiceHandle(hService);
+                    }
                     Log($"Service {serviceName} uninstalled.");
                 }
                 finally
