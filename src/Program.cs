@@ -1,19 +1,15 @@
 using Microsoft.Win32;
 using System;
-using System.CodeDom;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
-using System.Security.Cryptography;
-using System.Security.Policy;
 using System.ServiceProcess;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using static LHDC_Drivers_Installer.Program;
 
 
 namespace LHDC_Drivers_Installer
@@ -625,7 +621,7 @@ namespace LHDC_Drivers_Installer
                 pos++;
                 curr++;
             }
-            System.Text.StringBuilder sb = new System.Text.StringBuilder();
+            StringBuilder sb = new StringBuilder();
             while (pos < tableLength && Marshal.ReadByte(tableStart, pos) != 0)
             { sb.Append((char)Marshal.ReadByte(tableStart, pos)); pos++; }
             return sb.ToString();
@@ -1274,7 +1270,7 @@ namespace LHDC_Drivers_Installer
                 using (var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(resName))
                 {
                     if (stream == null) continue;
-                    Log($"Applying license");
+                    Log("Applying license");
                     using (var reader = new StreamReader(stream, Encoding.UTF8, detectEncodingFromByteOrderMarks: true))
                     {
                         ApplyRegContent(reader.ReadToEnd());
@@ -1294,16 +1290,16 @@ namespace LHDC_Drivers_Installer
             {
                 case "HKEY_LOCAL_MACHINE":
                 case "HKLM":
-                    return Microsoft.Win32.RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+                    return RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
                 case "HKCU":
                 case "HKEY_CURRENT_USER":
-                    return Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.CurrentUser, RegistryView.Registry64);
+                    return RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64);
                 case "HKCR":
                 case "HKEY_CLASSES_ROOT":
-                    return Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.ClassesRoot, RegistryView.Registry64);
+                    return RegistryKey.OpenBaseKey(RegistryHive.ClassesRoot, RegistryView.Registry64);
                 case "HKEY_USERS":
                 case "HKU":
-                    return Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.Users, RegistryView.Registry64);
+                    return RegistryKey.OpenBaseKey(RegistryHive.Users, RegistryView.Registry64);
                 default:
                     Log($"Unknown registry hive: {rootName}");
                     return null;
@@ -1346,7 +1342,7 @@ namespace LHDC_Drivers_Installer
                 if (currentLine != null)
                 {
                     // Current is in continuation mode
-                    string content = raw.TrimStart(Array.Empty<char>());
+                    string content = raw.TrimStart();
                     // Inside a continuation, leading indentation is dropped and a trailing
                     // backslash keeps the merge going, so '"Data"=hex:01,02,\' followed by '
                     // 03,04' becomes '"Data"=hex:01,02,03,04'.
@@ -1364,11 +1360,11 @@ namespace LHDC_Drivers_Installer
                     continue;
                 }
 
-                string trimmed = raw.TrimEnd(Array.Empty<char>());
+                string trimmed = raw.TrimEnd();
                 // If it's hex(?:xx) and ends with ',\', or it simply ends with '\' (not a standard line)
                 bool isHexContinuation = (trimmed.EndsWith("\\") &&
-                    (!raw.TrimStart(Array.Empty<char>()).StartsWith(";") &&
-                     !raw.TrimStart(Array.Empty<char>()).StartsWith("[")));
+                    (!raw.TrimStart().StartsWith(";") &&
+                     !raw.TrimStart().StartsWith("[")));
                 // Comment lines and key lines never start a continuation, even when they end with
                 // a backslash.
                 if (isHexContinuation)
@@ -1446,7 +1442,7 @@ namespace LHDC_Drivers_Installer
                                     hRoot.DeleteSubKeyTree(deleteName, false);
                                 }
                             }
-                            Log($"Deleted key");
+                            Log("Deleted key");
                             continue;
                         }
 
@@ -2245,7 +2241,7 @@ namespace LHDC_Drivers_Installer
                             // later assignments replace it.
                             if (!startedInUserSession)
                             {
-                                Log($"Failed to shutdown LhdcControlPanel.exe");
+                                Log("Failed to shutdown LhdcControlPanel.exe");
                                 ret = RET_FAILED;
                             }
                         }
@@ -2427,7 +2423,7 @@ namespace LHDC_Drivers_Installer
 
                             if (!startedInUserSession)
                             {
-                                Log($"Failed to shutdown LhdcControlPanel.exe");
+                                Log("Failed to shutdown LhdcControlPanel.exe");
                                 ret = RET_FAILED;
                             }
                         }
