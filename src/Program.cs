@@ -732,8 +732,6 @@ namespace LHDC_Drivers_Installer
             Version current = GetCurrentAppFileVersion();
             using (var key = Registry.LocalMachine.CreateSubKey(RegistryBase))
             {
-                var obj = key.GetValue("AppVersion");
-
                 key.SetValue("AppVersion", current.ToString());
             }
         }
@@ -1023,7 +1021,7 @@ namespace LHDC_Drivers_Installer
             // One subkey per INF base name, so two INFs with the same name share and overwrite one
             // key; InfPath keeps just the file name, which the uninstall path compares with the
             // APO INF name.
-            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\LHDC\" + driverName))
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(RegistryBase + @"\" + driverName))
             {
                 key.SetValue("InfPath", Path.GetFileName(infPath));
                 key.SetValue("DriverVersion", driverVer);
@@ -1049,8 +1047,7 @@ namespace LHDC_Drivers_Installer
         /// </summary>
         public static void RemoveDeviceAndUninstallAllDrivers(bool removeRootReg = true)
         {
-            string rootKeyPath = RegistryBase;
-            using (RegistryKey root = Registry.LocalMachine.OpenSubKey(rootKeyPath, true))
+            using (RegistryKey root = Registry.LocalMachine.OpenSubKey(RegistryBase, true))
             {
                 if (root == null)
                 {
@@ -1088,7 +1085,7 @@ namespace LHDC_Drivers_Installer
             // record while the install path passes false to keep it.
             if (removeRootReg == true)
             {
-                using (RegistryKey delRoot = Registry.LocalMachine.OpenSubKey(rootKeyPath, true))
+                using (RegistryKey delRoot = Registry.LocalMachine.OpenSubKey(RegistryBase, true))
                 {
                     // Optionally: delete root key
                     if (delRoot == null)
@@ -1098,7 +1095,7 @@ namespace LHDC_Drivers_Installer
                     }
                     if (delRoot.GetSubKeyNames().Length == 0)
                     {
-                        Registry.LocalMachine.DeleteSubKey(rootKeyPath, false);
+                        Registry.LocalMachine.DeleteSubKey(RegistryBase, false);
                         Log("All registry entries under MyDrivers removed.");
                     }
                 }
@@ -1572,8 +1569,7 @@ namespace LHDC_Drivers_Installer
         /// </summary>
         private static bool process_installation(string driverPackageDir, DriverArchitectureInfo targetArchitecture)
         {
-            bool status = true;
-            bool flag = false;
+            bool anyPublished = false;
             string[] infFiles = Directory.GetFiles(driverPackageDir, "*.inf");
             if (infFiles.Length == 0)
             {
@@ -1585,12 +1581,12 @@ namespace LHDC_Drivers_Installer
             {
                 var oemInf = InstallDriver(inf, targetArchitecture);
                 Log($"Installation of {Path.GetFileName(inf)} completed, corresponding to {oemInf}.");
-                // status stays true, so this sets flag once any INF returns a published name and
-                // keeps it set; results null, oem5.inf, null give true.
-                flag = ((oemInf == null) ? flag : (flag || status));
+                // Once any INF returns a published name the result stays true; results null,
+                // oem5.inf, null give true.
+                anyPublished = anyPublished || oemInf != null;
             }
 
-            return flag;
+            return anyPublished;
         }
 
         /// <summary>
@@ -1607,15 +1603,13 @@ namespace LHDC_Drivers_Installer
                 // 1. Uninstall driver
                 RemoveDeviceAndUninstallAllDrivers(removeRootReg);
 
-                string DeviceName = APO_Driver_Name;
-
                 IntPtr ptr = IntPtr.Zero;
                 Wow64DisableWow64FsRedirection(ref ptr);
 
                 // 2. Delete files
                 string winPath = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
-                string ToTargetDir = Path.Combine(winPath, "System32", "drivers", DeviceName);
-                string ToTargetDir2 = Path.Combine(winPath, "SysWOW64", "drivers", DeviceName);
+                string ToTargetDir = Path.Combine(winPath, "System32", "drivers", APO_Driver_Name);
+                string ToTargetDir2 = Path.Combine(winPath, "SysWOW64", "drivers", APO_Driver_Name);
 
                 bool fileExists = File.Exists(ToTargetDir);
                 bool fileExists2 = File.Exists(ToTargetDir2);
