@@ -579,9 +579,9 @@ namespace LHDC_Drivers_Installer
                         // Byte 5 of the baseboard structure holds the 1-based index of the product
                         // string, and the string area begins right after the formatted part at
                         // offset + length.
-                        byte productOffset = Marshal.ReadByte(tableStart, offset + 5);
+                        byte productIndex = Marshal.ReadByte(tableStart, offset + 5);
                         int strAreaOffset = offset + length;
-                        return ReadSmbiosString(tableStart, tableLength, strAreaOffset, productOffset);
+                        return ReadSmbiosString(tableStart, tableLength, strAreaOffset, productIndex);
                     }
 
                     // Scans from the end of the formatted part for the double zero that closes the
@@ -1608,25 +1608,25 @@ namespace LHDC_Drivers_Installer
 
                 // 2. Delete files
                 string winPath = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
-                string ToTargetDir = Path.Combine(winPath, "System32", "drivers", APO_Driver_Name);
-                string ToTargetDir2 = Path.Combine(winPath, "SysWOW64", "drivers", APO_Driver_Name);
+                string system32DriverPath = Path.Combine(winPath, "System32", "drivers", APO_Driver_Name);
+                string sysWow64DriverPath = Path.Combine(winPath, "SysWOW64", "drivers", APO_Driver_Name);
 
-                bool fileExists = File.Exists(ToTargetDir);
-                bool fileExists2 = File.Exists(ToTargetDir2);
+                bool fileExists = File.Exists(system32DriverPath);
+                bool fileExists2 = File.Exists(sysWow64DriverPath);
 
                 if (fileExists == true)
                 {
-                    RunRegSvr($"/s /u \"{ToTargetDir}\"");
+                    RunRegSvr($"/s /u \"{system32DriverPath}\"");
                     // Unregistration runs before the delete, and RunRegSvr waits for regsvr32 to
                     // exit first.
-                    File.Delete(ToTargetDir);
-                    Log($"{ToTargetDir} file has been deleted.");
+                    File.Delete(system32DriverPath);
+                    Log($"{system32DriverPath} file has been deleted.");
                 }
                 if (fileExists2 == true)
                 {
-                    RunRegSvr($"/s /u \"{ToTargetDir2}\"");
-                    File.Delete(ToTargetDir2);
-                    Log($"{ToTargetDir2} file has been deleted.");
+                    RunRegSvr($"/s /u \"{sysWow64DriverPath}\"");
+                    File.Delete(sysWow64DriverPath);
+                    Log($"{sysWow64DriverPath} file has been deleted.");
                 }
 
 
@@ -2159,7 +2159,7 @@ namespace LHDC_Drivers_Installer
                         {
                             string cmdLine = $"\"{exePath}\" --shutdown";
                             string workDir = Path.GetDirectoryName(exePath);
-                            bool startedInUserSession = false;
+                            bool controlPanelStarted = false;
 
                             // The first attempt starts the control panel with --shutdown inside
                             // the active console user's session, which needs a user token that
@@ -2174,7 +2174,7 @@ namespace LHDC_Drivers_Installer
                                 };
                                 var pi = new PROCESS_INFORMATION();
 
-                                startedInUserSession = CreateProcessAsUserW(
+                                controlPanelStarted = CreateProcessAsUserW(
                                     userToken,
                                     null,
                                     cmdLine,
@@ -2190,7 +2190,7 @@ namespace LHDC_Drivers_Installer
 
                                 CloseHandle(userToken);
 
-                                if (startedInUserSession)
+                                if (controlPanelStarted)
                                 {
                                     // Waits without limit for the control panel to exit before the
                                     // drivers are touched, then closes both handles.
@@ -2202,7 +2202,7 @@ namespace LHDC_Drivers_Installer
 
                             // The fallback starts it in this process's own session with the same
                             // command line and working directory.
-                            if (!startedInUserSession)
+                            if (!controlPanelStarted)
                             {
                                 var si = new STARTUPINFOW
                                 {
@@ -2210,7 +2210,7 @@ namespace LHDC_Drivers_Installer
                                 };
                                 var pi = new PROCESS_INFORMATION();
 
-                                startedInUserSession = CreateProcessW(
+                                controlPanelStarted = CreateProcessW(
                                     null,
                                     cmdLine,
                                     IntPtr.Zero,
@@ -2223,7 +2223,7 @@ namespace LHDC_Drivers_Installer
                                     out pi
                                 );
 
-                                if (startedInUserSession)
+                                if (controlPanelStarted)
                                 {
                                     WaitForSingleObject(pi.hProcess, uint.MaxValue);
                                     CloseHandle(pi.hProcess);
@@ -2233,7 +2233,7 @@ namespace LHDC_Drivers_Installer
 
                             // A failed launch sets ret to -1, but the steps below still run and
                             // later assignments replace it.
-                            if (!startedInUserSession)
+                            if (!controlPanelStarted)
                             {
                                 Log("Failed to shutdown LhdcControlPanel.exe");
                                 ret = RET_FAILED;
@@ -2348,7 +2348,7 @@ namespace LHDC_Drivers_Installer
                         {
                             string cmdLine = $"\"{exePath}\" --shutdown";
                             string workDir = Path.GetDirectoryName(exePath);
-                            bool startedInUserSession = false;
+                            bool controlPanelStarted = false;
 
                             uint sessionId = WTSGetActiveConsoleSessionId();
                             if (sessionId != uint.MaxValue &&
@@ -2360,7 +2360,7 @@ namespace LHDC_Drivers_Installer
                                 };
                                 var pi = new PROCESS_INFORMATION();
 
-                                startedInUserSession = CreateProcessAsUserW(
+                                controlPanelStarted = CreateProcessAsUserW(
                                     userToken,
                                     null,
                                     cmdLine,
@@ -2376,7 +2376,7 @@ namespace LHDC_Drivers_Installer
 
                                 CloseHandle(userToken);
 
-                                if (startedInUserSession)
+                                if (controlPanelStarted)
                                 {
                                     WaitForSingleObject(pi.hProcess, uint.MaxValue);
                                     CloseHandle(pi.hProcess);
@@ -2386,7 +2386,7 @@ namespace LHDC_Drivers_Installer
 
                             // Same fallback as in the install branch: start in this process's own
                             // session when the user-session launch did not happen.
-                            if (!startedInUserSession)
+                            if (!controlPanelStarted)
                             {
                                 var fallbackSi = new STARTUPINFOW
                                 {
@@ -2394,7 +2394,7 @@ namespace LHDC_Drivers_Installer
                                 };
                                 var fallbackPi = new PROCESS_INFORMATION();
 
-                                startedInUserSession = CreateProcessW(
+                                controlPanelStarted = CreateProcessW(
                                     null,
                                     cmdLine,
                                     IntPtr.Zero,
@@ -2407,7 +2407,7 @@ namespace LHDC_Drivers_Installer
                                     out fallbackPi
                                 );
 
-                                if (startedInUserSession)
+                                if (controlPanelStarted)
                                 {
                                     WaitForSingleObject(fallbackPi.hProcess, uint.MaxValue);
                                     CloseHandle(fallbackPi.hProcess);
@@ -2415,7 +2415,7 @@ namespace LHDC_Drivers_Installer
                                 }
                             }
 
-                            if (!startedInUserSession)
+                            if (!controlPanelStarted)
                             {
                                 Log("Failed to shutdown LhdcControlPanel.exe");
                                 ret = RET_FAILED;
