@@ -36,7 +36,7 @@ namespace LHDC_Drivers_Installer
         /// Intermediate folder that ResolveDriverPackageDirectory also probes, both on its own and
         /// with the architecture folder beneath it.
         /// </summary>
-        private static readonly string Downlink_FolderName = "LHDC";
+        private static readonly string Lhdc_FolderName = "LHDC";
         /// <summary>
         /// Replaces the x64 folder name only when Main detects an x64 build below 22000; the INF
         /// tokens for the check stay the same.
@@ -928,8 +928,8 @@ namespace LHDC_Drivers_Installer
             {
                 driverSrcDir,
                 Path.Combine(driverSrcDir, targetArchitecture.FolderName),
-                Path.Combine(driverSrcDir, Downlink_FolderName),
-                Path.Combine(driverSrcDir, Downlink_FolderName, targetArchitecture.FolderName)
+                Path.Combine(driverSrcDir, Lhdc_FolderName),
+                Path.Combine(driverSrcDir, Lhdc_FolderName, targetArchitecture.FolderName)
             }.Distinct(StringComparer.OrdinalIgnoreCase);
 
             foreach (var candidate in candidates)
